@@ -1,0 +1,98 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using OSIsoft.AF;
+using OSIsoft.AF.PI;
+using b;
+using Xunit;
+
+public unsafe class PointsNamesRootsTests
+{
+    private static PIPoint Point(string pointSource)
+    {
+        Dictionary<string, object> attributes = new Dictionary<string, object> { ["pointtype"] = "float32" };
+        if (pointSource != null)
+        {
+            attributes["PointSource"] = pointSource;
+        }
+        return new PIPoint(new PIServer(), "sinusoid", attributes);
+    }
+
+    // The text that IsInterfacePoint compares with, read from its own code.
+    private static string InterfacePointSource()
+    {
+        MethodInfo method = typeof(Module1).GetMethod(nameof(Module1.IsInterfacePoint), BindingFlags.Static | BindingFlags.NonPublic);
+        byte[] il = method.GetMethodBody().GetILAsByteArray();
+        for (int i = 0; i + 4 < il.Length; i++)
+        {
+            // ldstr with a user-string token
+            if (il[i] == 0x72 && il[i + 4] == 0x70 && method.Module.ResolveString(BitConverter.ToInt32(il, i + 1)) is string text && text != "pointsource")
+            {
+                return text;
+            }
+        }
+        return null;
+    }
+
+    [Fact]
+    public void IsInterfacePointTellsTheInterfacesOwnPoints()
+    {
+        Assert.Equal(1, Module1.IsInterfacePoint(Point(InterfacePointSource())));
+    }
+
+    [Fact]
+    public void IsInterfacePointRefusesOtherTextOtherCaseAndNoAttribute()
+    {
+        Assert.Equal(0, Module1.IsInterfacePoint(Point("R")));
+        Assert.Equal(0, Module1.IsInterfacePoint(Point(InterfacePointSource().ToLowerInvariant())));
+        Assert.Equal(0, Module1.IsInterfacePoint(Point(null)));
+    }
+
+    [Fact]
+    public void CompareNoCaseOrdersNamesWithoutCase()
+    {
+        fixed (char* upper = "SINUSOID", lower = "sinusoid", alpha = "alpha", beta = "Beta")
+        {
+            Assert.Equal(0, Module1.CompareNoCase(upper, lower));
+            Assert.True(Module1.CompareNoCase(alpha, beta) < 0);
+            Assert.True(Module1.CompareNoCase(beta, alpha) > 0);
+            Assert.True(Module1.CompareNoCase(lower, beta) > 0);
+        }
+    }
+
+    [Fact]
+    public void RegisterApplicationIdentityRegistersTheModulesIdentity()
+    {
+        Module1.RegisterApplicationIdentity();
+        Assert.Equal("YOUR-APPLICATION-ID", PISystems.ApplicationIdentity);
+    }
+
+    [Fact]
+    public void ARootKeepsItsTargetThroughItsLife()
+    {
+        string[] first = { "sinusoid" };
+        string[] second = { "cdt158" };
+        y* root = (y*)Module1.@new(8);
+        y* copy = (y*)Module1.@new(8);
+        y* valued = (y*)Module1.@new(8);
+
+        Module1.CreateStringArrayRoot(root);
+        Assert.Null(Module1.GetStringArrayRoot(root));
+        Module1.SetStringArrayRoot(root, first);
+        Assert.Same(first, Module1.GetStringArrayRoot(root));
+        Module1.CreateStringArrayRoot(valued, second);
+        Assert.Same(second, Module1.GetStringArrayRoot(valued));
+
+        Module1.CreateStringArrayRoot(copy, root);
+        Module1.SetStringArrayRoot(root, second);
+        Assert.Same(first, Module1.GetStringArrayRoot(copy));
+        Assert.Same(second, Module1.GetStringArrayRoot(root));
+
+        Assert.True(Module1.DeleteStringArrayRoot(root, 0) == root);
+        Assert.Equal(0L, *(long*)root);
+        Assert.Same(first, Module1.GetStringArrayRoot(copy));
+        Module1.delete(root);
+        Module1.DeleteStringArrayRoot(copy, 1);
+        Module1.DeleteStringArrayRoot(valued, 1);
+    }
+}
