@@ -1,7 +1,6 @@
 // The module's jobs, called as the native engine calls them.
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using OSIsoft.AF;
 using OSIsoft.AF.PI;
 using OSIsoft.AF.Time;
@@ -40,7 +39,7 @@ unsafe
 
     Console.WriteLine("Points:");
     PIServer server = new PIServer();
-    foreach ((string kind, string pointSource) in new[] { ("the interface's own", InterfacePointSource()), ("another", "R"), ("none", null) })
+    foreach ((string kind, string pointSource) in new[] { ("the interface's own", InterfacePoint.Source()), ("another", "R"), ("none", null) })
     {
         Dictionary<string, object> attributes = new Dictionary<string, object> { ["pointtype"] = "float32" };
         if (pointSource != null)
@@ -81,20 +80,4 @@ unsafe
     Module1.DeletePointRoot(point1, 1);
     Module1.DeletePointRoot(point2, 1);
     Module1.DeleteBoxedRoot1(boxed, 1);
-}
-
-// The text that IsInterfacePoint compares with, read from its own code.
-static string InterfacePointSource()
-{
-    MethodInfo method = typeof(Module1).GetMethod(nameof(Module1.IsInterfacePoint), BindingFlags.Static | BindingFlags.NonPublic);
-    byte[] il = method.GetMethodBody().GetILAsByteArray();
-    for (int i = 0; i + 4 < il.Length; i++)
-    {
-        // ldstr with a user-string token
-        if (il[i] == 0x72 && il[i + 4] == 0x70 && method.Module.ResolveString(BitConverter.ToInt32(il, i + 1)) is string text && text != "pointsource")
-        {
-            return text;
-        }
-    }
-    return null;
 }

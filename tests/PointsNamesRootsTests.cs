@@ -1,6 +1,4 @@
-using System;
 using System.Collections.Generic;
-using System.Reflection;
 using OSIsoft.AF;
 using OSIsoft.AF.PI;
 using b;
@@ -18,33 +16,17 @@ public unsafe class PointsNamesRootsTests
         return new PIPoint(new PIServer(), "sinusoid", attributes);
     }
 
-    // The text that IsInterfacePoint compares with, read from its own code.
-    private static string InterfacePointSource()
-    {
-        MethodInfo method = typeof(Module1).GetMethod(nameof(Module1.IsInterfacePoint), BindingFlags.Static | BindingFlags.NonPublic);
-        byte[] il = method.GetMethodBody().GetILAsByteArray();
-        for (int i = 0; i + 4 < il.Length; i++)
-        {
-            // ldstr with a user-string token
-            if (il[i] == 0x72 && il[i + 4] == 0x70 && method.Module.ResolveString(BitConverter.ToInt32(il, i + 1)) is string text && text != "pointsource")
-            {
-                return text;
-            }
-        }
-        return null;
-    }
-
     [Fact]
     public void IsInterfacePointTellsTheInterfacesOwnPoints()
     {
-        Assert.Equal(1, Module1.IsInterfacePoint(Point(InterfacePointSource())));
+        Assert.Equal(1, Module1.IsInterfacePoint(Point(InterfacePoint.Source())));
     }
 
     [Fact]
     public void IsInterfacePointRefusesOtherTextOtherCaseAndNoAttribute()
     {
         Assert.Equal(0, Module1.IsInterfacePoint(Point("R")));
-        Assert.Equal(0, Module1.IsInterfacePoint(Point(InterfacePointSource().ToLowerInvariant())));
+        Assert.Equal(0, Module1.IsInterfacePoint(Point(InterfacePoint.Source().ToLowerInvariant())));
         Assert.Equal(0, Module1.IsInterfacePoint(Point(null)));
     }
 
