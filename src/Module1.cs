@@ -142,26 +142,26 @@ internal partial class Module1
         // Shifts the tick count so the package's zero second lands on this tick value, then
         // converts 100 ns ticks to seconds (10,000,000 per second). Fractions of a second survive
         // because the division is done in double.
-        double num = (double)(ticks - 618199776000000000L) / 10000000.0;
+        double seconds = (double)(ticks - 618199776000000000L) / TimeSpan.TicksPerSecond;
         // Truncating cast used only for the threshold tests. The returned value keeps its
         // fraction.
-        long num2 = (long)num;
+        long wholeSeconds = (long)seconds;
         // The two thresholds are tested from the larger down, so a value past both gets only the
         // 172800 s (two-day) correction, never both corrections stacked.
-        if (num2 >= 190609200000L)
+        if (wholeSeconds >= 190609200000L)
         {
             // The thresholds are compared in uncorrected seconds. SecondsToAFTime tests the
             // corrected scale instead, which is why its thresholds are lower by exactly the amount
             // added: 190609200000 - 172800 = 190609027200.
-            num -= 172800.0;
+            seconds -= 172800.0;
         }
-        else if (num2 >= 64381392000L)
+        else if (wholeSeconds >= 64381392000L)
         {
             // One-day correction: 64381392000 - 86400 = 64381305600, the matching threshold on the
             // reverse path.
-            num -= 86400.0;
+            seconds -= 86400.0;
         }
-        return num;
+        return seconds;
     }
 
     /// <summary>
@@ -191,22 +191,21 @@ internal partial class Module1
         // The Kind decides how AFTime reads the ticks. Local ticks marked as Utc, or the reverse,
         // would shift the result by the zone offset.
         DateTimeKind dateTimeKind = (gmt != 0) ? DateTimeKind.Utc : DateTimeKind.Local;
-        double num = time;
-        long num2 = (long)time;
-        if (num2 >= 190609027200L)
+        double corrected = time;
+        long wholeSeconds = (long)time;
+        if (wholeSeconds >= 190609027200L)
         {
-            num = time + 172800.0;
+            corrected = time + 172800.0;
         }
-        else if (num2 >= 64381305600L)
+        else if (wholeSeconds >= 64381305600L)
         {
-            num = time + 86400.0;
+            corrected = time + 86400.0;
         }
         // Written as base minus (seconds times -10^7), which equals base plus seconds times 10^7.
         // For example, 1.5 s gives the base plus 15,000,000 ticks, and negative seconds give ticks
         // before the base.
-        DateTime value = new DateTime(618199776000000000L - (long)(num * -10000000.0), dateTimeKind);
-        AFTime result = new AFTime(value);
-        return result;
+        DateTime value = new DateTime(618199776000000000L - (long)(corrected * -TimeSpan.TicksPerSecond), dateTimeKind);
+        return new AFTime(value);
     }
 
     /// <summary>
@@ -388,32 +387,32 @@ internal partial class Module1
     /// </summary>
     internal static unsafe double ParseTime(char* time, char* err)
     {
-        int num = 0;
+        int controlWord = 0;
         // Clears err up front so a successful call leaves an empty message rather than stale text.
         if (err != null)
         {
-            *(ushort*)err = 0;
+            *err = '\0';
         }
         try
         {
             // SetControlWord returns the previous setting, which is saved so it can be restored on
             // both the success and the exception path. Otherwise the caller's setting would be
             // left changed after this call.
-            num = SetControlWord(8064);
+            controlWord = SetControlWord(8064);
             // A null or empty input does not throw. It is parsed as AFTime(0.001) instead.
-            AFTime val = ((time != null && *(ushort*)time != 0) ? new AFTime(new string(time)) : new AFTime(0.001));
+            AFTime afTime = ((time != null && *time != 0) ? new AFTime(new string(time)) : new AFTime(0.001));
             // The control word is restored before LocalTime is read, so only the AFTime
             // construction runs under the changed setting.
-            SetControlWord(num);
-            DateTime localTime = val.LocalTime;
+            SetControlWord(controlWord);
+            DateTime localTime = afTime.LocalTime;
             // Parsed time is always returned on the local scale here, with no gmt choice as in
             // AFTimeToSeconds.
             return TicksToSeconds(localTime.Ticks);
         }
         catch (Exception exception)
         {
-            // num is still 0 if SetControlWord itself threw, so the restore then writes 0.
-            SetControlWord(num);
+            // controlWord is still 0 if SetControlWord itself threw, so the restore then writes 0.
+            SetControlWord(controlWord);
             kt(exception, err);
             return -1.0;
         }
@@ -425,50 +424,50 @@ internal partial class Module1
     /// </summary>
     internal static unsafe char* FormatTime(double time, char* buffer, int bufferL, char* err)
     {
-        int num = 0;
+        int controlWord = 0;
         if (err != null)
         {
-            *(ushort*)err = 0;
+            *err = '\0';
         }
         try
         {
-            num = SetControlWord(8064);
+            controlWord = SetControlWord(8064);
             string text;
             // Negative input is treated as a duration, not a point in time, and is formatted as an
             // AFTimeSpan of its magnitude.
             if (time < 0.0)
             {
                 // The (int) cast drops any fraction, so -90.7 becomes a 90-second span.
-                TimeSpan value = new TimeSpan((int)(0.0 - time) * 10000000L);
-                text = new AFTimeSpan(value).ToString();
+                TimeSpan duration = new TimeSpan((int)(0.0 - time) * TimeSpan.TicksPerSecond);
+                text = new AFTimeSpan(duration).ToString();
             }
             else
             {
                 // Same day correction and tick arithmetic as SecondsToAFTime with gmt of 0. A
                 // change to one must be made in the other too, or formatted and converted times
                 // will disagree.
-                double num2 = time;
-                long num3 = (long)time;
-                if (num3 >= 190609027200L)
+                double corrected = time;
+                long wholeSeconds = (long)time;
+                if (wholeSeconds >= 190609027200L)
                 {
-                    num2 = time + 172800.0;
+                    corrected = time + 172800.0;
                 }
-                else if (num3 >= 64381305600L)
+                else if (wholeSeconds >= 64381305600L)
                 {
-                    num2 = time + 86400.0;
+                    corrected = time + 86400.0;
                 }
-                DateTime value2 = new DateTime(618199776000000000L - (long)(num2 * -10000000.0), DateTimeKind.Local);
-                text = new AFTime(value2).ToString();
+                DateTime dateTime = new DateTime(618199776000000000L - (long)(corrected * -TimeSpan.TicksPerSecond), DateTimeKind.Local);
+                text = new AFTime(dateTime).ToString();
             }
             // Copying happens while the changed control word is still in effect. The restore
             // follows, and it also runs in the catch block.
             ks(text, buffer, bufferL);
-            SetControlWord(num);
+            SetControlWord(controlWord);
             return buffer;
         }
         catch (Exception exception)
         {
-            SetControlWord(num);
+            SetControlWord(controlWord);
             kt(exception, err);
             return null;
         }
