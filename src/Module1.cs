@@ -1361,9 +1361,9 @@ internal partial class Module1
         {
             // The counter is decremented before the callbacks run. Only the caller that brings it
             // to zero performs the final step pv.
-            bool flag = Interlocked.Decrement(ref ka) == 0;
+            bool lastDomain = Interlocked.Decrement(ref ka) == 0;
             RunAppExitCallback();
-            if (flag)
+            if (lastDomain)
             {
                 pv();
             }
@@ -1381,9 +1381,9 @@ internal partial class Module1
     {
         try
         {
-            bool flag = Interlocked.Decrement(ref ka) == 0;
+            bool lastDomain = Interlocked.Decrement(ref ka) == 0;
             RunAppExitCallback();
-            if (flag)
+            if (lastDomain)
             {
                 pv();
             }
@@ -1416,8 +1416,8 @@ internal partial class Module1
     [SecurityCritical]
     internal static unsafe void InitializeLanguageSupport(LanguageSupport* languageSupport)
     {
-        bool flag = false;
-        // The increment and the flag are set inside a finally block of a constrained region. This
+        bool incremented = false;
+        // The increment and its flag are set inside a finally block of a constrained region. This
         // makes them happen together or not at all, so Cleanup decrements only when the increment
         // really happened.
         RuntimeHelpers.PrepareConstrainedRegions();
@@ -1431,7 +1431,7 @@ internal partial class Module1
             finally
             {
                 Interlocked.Increment(ref ka);
-                flag = true;
+                incremented = true;
             }
             ps(languageSupport);
         }
@@ -1439,7 +1439,7 @@ internal partial class Module1
         {
             // Cleanup runs only when the counter was incremented. Otherwise the count would drop
             // below its true value.
-            if (flag)
+            if (incremented)
             {
                 Cleanup(languageSupport, ex);
             }
@@ -1449,7 +1449,7 @@ internal partial class Module1
         }
         catch
         {
-            if (flag)
+            if (incremented)
             {
                 Cleanup(languageSupport, null);
             }
@@ -1501,7 +1501,7 @@ internal partial class Module1
         if (lockHandle != null)
         {
             IntPtr value = new IntPtr(lockHandle);
-            return (ValueType)GCHandle.FromIntPtr(value);
+            return GCHandle.FromIntPtr(value);
         }
         return null;
     }
@@ -1575,9 +1575,8 @@ internal partial class Module1
     [SecurityCritical]
     internal static unsafe int _initatexit_m()
     {
-        bool flag = true;
         int result = 0;
-        if (TryAcquireLock() == flag)
+        if (TryAcquireLock())
         {
             // 256 bytes holds 32 entries of 8-byte function pointers, which matches the size of 32
             // set below. The pointer is stored encoded, so it must be decoded before use.
@@ -1595,8 +1594,7 @@ internal partial class Module1
     [SecurityCritical]
     internal static unsafe int _initatexit_app_domain()
     {
-        bool flag = true;
-        if (TryAcquireLock() == flag)
+        if (TryAcquireLock())
         {
             IntPtr intPtr = Marshal.AllocHGlobal(256);
             __onexitbegin_app_domain = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
